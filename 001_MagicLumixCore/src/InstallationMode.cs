@@ -1,0 +1,6 @@
+/*
+ * Names the two installation modes that console commands are validated against.
+ */
+namespace MagicLumix.Core;
+
+public enum InstallationMode { PersistentFocusLock, TemporaryDial }

@@ -1,0 +1,6 @@
+/*
+ * Declares an immutable record pairing a link's label and URL with a note.
+ */
+namespace MagicLumix.Core;
+
+public sealed record WelcomeLink(string Label, string Url, string Note);
