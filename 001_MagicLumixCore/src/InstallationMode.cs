@@ -3,4 +3,4 @@
  */
 namespace MagicLumix.Core;
 
-public enum InstallationMode { PersistentFocusLock, TemporaryDial }
+public enum InstallationMode { Standard, SuperSafe }
