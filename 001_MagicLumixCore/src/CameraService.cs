@@ -116,7 +116,7 @@ public sealed class CameraService : ICameraSession {
 		// all have zero at bytes 1664 and 1665; the three arrays are returned as the snapshots
 		// that SetSelector compares against.
 		var before = usb.Read(ServicePackets.Config(true)); if (before[1664] != 0 || before[1665] != 0) throw new CameraError(alreadyChanged);
-		var b0 = usb.Read(ServicePackets.Config(false)), b1 = usb.Read(ServicePackets.Config(false, 17)); if (b0[1664]!=0||b0[1665]!=0||b1[1664]!=0||b1[1665]!=0) throw new CameraError("A saved USB selector differs from stock");
+		byte[] b0 = usb.Read(ServicePackets.Config(false)), b1 = usb.Read(ServicePackets.Config(false, 17)); if (b0[1664]!=0||b0[1665]!=0||b1[1664]!=0||b1[1665]!=0) throw new CameraError("A saved USB selector differs from stock");
 		return (before, b0, b1);
 	}
 	static void SetSelector(UsbTransport usb, (byte[] current, byte[] before, byte[] beforePlus) before) {
@@ -226,7 +226,7 @@ public sealed class CameraService : ICameraSession {
 			Persistent().VerifyStorage(true, (page,count)=>usb.Read(ServicePackets.PersistentPages(page,count)), log.Save, progress);
 			// Expects standard-install-journal.json in the session folder; if that file is missing
 			// or unreadable the catch runs and marks the outcome uncertain.
-			var data = Json.Decode<PersistentActivator.JournalData>(System.IO.File.ReadAllBytes(System.IO.Path.Combine(log.Directory,"standard-install-journal.json")));
+			var data = Json.Decode<PersistentUninstaller.JournalData>(System.IO.File.ReadAllBytes(System.IO.Path.Combine(log.Directory,"standard-install-journal.json")));
 			data.State = "storage-verified"; data.StorageVerifiedOverUSB = true; log.Save("standard-install-journal.json", Json.Sorted(data)); log.FirmwareWriteStatus = "storage-verified"; log.Outcome("standard-loader-installed-storage-verified", device.Serial, selectedProfile.Version);
 			// Every failure during verification, identity checks included, marks the outcome
 			// uncertain and adds recovery advice.
