@@ -69,7 +69,7 @@ sealed class Pages(
         WorkspaceSection.Welcome => Welcome(),
         WorkspaceSection.ActivatePro => ActivatePro(),
         WorkspaceSection.Card => Card(),
-        WorkspaceSection.Activation => Activation(),
+        WorkspaceSection.Activate => Activation(),
         WorkspaceSection.Tester => Tester(),
         WorkspaceSection.Help => Help(),
         _ => Updates(),
@@ -693,10 +693,10 @@ sealed class Pages(
         }
 
         var selector = new Grid();
-        // Modes appear in enum declaration order. Tester builds keep only Safe, so their selector
+        // Modes appear in enum declaration order. Tester builds keep only SuperSafe, so their selector
         // has a single column.
         var modes = Enum.GetValues<InstallationMode>()
-            .Where(m => !ReleaseSelection.Tester || m == InstallationMode.Safe)
+            .Where(m => !ReleaseSelection.Tester || m == InstallationMode.SuperSafe)
             .ToList();
         for (var i = 0; i < modes.Count; i++)
         {
@@ -908,17 +908,17 @@ sealed class Pages(
                 store.DriverSetupRunning ? ControlFactory.Spinner() : null));
         }
         // The service check needs a device in service mode with no driver missing. "Start again"
-        // is offered only after the Passed or Done phase.
+        // is offered only after the Read or Done phase.
         items.Add(ControlFactory.Horizontal(
             14,
             ControlFactory.Button(
-                store.TesterPhase == TesterPhase.Checking ? "Reading the camera…" : "Test service mode",
+                store.TesterPhase == TesterPhase.Reading ? "Reading the camera…" : "Test service mode",
                 () => store.TestServiceMode(),
                 enabled: store.CanTestCamera && store.Device is { IsService: true, NeedsDriver: false }),
-            store.TesterPhase is TesterPhase.Passed or TesterPhase.Done
+            store.TesterPhase is TesterPhase.Read or TesterPhase.Done
                 ? ControlFactory.Button("Start again", store.ResetTester, !store.Busy, primary: true)
                 : null,
-            store.TesterPhase == TesterPhase.Checking ? ControlFactory.Spinner() : null));
+            store.TesterPhase == TesterPhase.Reading ? ControlFactory.Spinner() : null));
         if (store.KeepPowered)
         {
             items.Add(ControlFactory.Text(
@@ -937,7 +937,7 @@ sealed class Pages(
         // Step 2 is shown when the store offers the console test, during any console phase, or in
         // the Done phase once more than three checks are recorded.
         if (store.TesterConsoleOffered || store.TesterPhase is
-            TesterPhase.WaitingForConsole or TesterPhase.Testing or TesterPhase.Bars or TesterPhase.Answer
+            TesterPhase.Armed or TesterPhase.Running or TesterPhase.ShowingBars or TesterPhase.AskScreen
             || (store.TesterPhase == TesterPhase.Done && store.TesterChecks.Count > 3))
         {
             items.Add(ControlFactory.Rule(3));
@@ -1146,7 +1146,7 @@ sealed class Pages(
         var busy = store.Busy
             || store.WizardPresented
             || store.MustFinishVerification
-            || store.Phase == ActivationPhase.Finished;
+            || store.Phase == ActivationPhase.Active;
         // "Check for updates" is disabled while checking or installing. The update button appears
         // only when an update is available, and Cancel only while installing.
         return ControlFactory.Page(
@@ -1191,7 +1191,7 @@ sealed class Pages(
         {
             // After the service check passes, it explains the console test and offers to start it,
             // unless the store is busy or the camera must stay powered.
-            case TesterPhase.Passed:
+            case TesterPhase.Read:
                 yield return ControlFactory.Text(
                     "The app sets one memory setting so the camera opens its HJ console, "
                         + "then asks you to unplug and reconnect USB. It checks the console, "
@@ -1207,7 +1207,7 @@ sealed class Pages(
 
             // While waiting for the console, it shows a replug prompt and a spinner; Cancel resets
             // the tester.
-            case TesterPhase.WaitingForConsole:
+            case TesterPhase.Armed:
                 yield return ControlFactory.Text(
                     "Leave the camera switched on.",
                     14);
@@ -1222,10 +1222,10 @@ sealed class Pages(
                     ControlFactory.Button("Cancel", store.ResetTester, primary: true));
                 break;
 
-            // One case for both phases. Bars shows the look-now banner, Testing shows a spinner
+            // One case for both phases. ShowingBars shows the look-now banner, Running shows a spinner
             // with the status, and both end with the console output.
-            case TesterPhase.Testing or TesterPhase.Bars:
-                if (store.TesterPhase == TesterPhase.Bars)
+            case TesterPhase.Running or TesterPhase.ShowingBars:
+                if (store.TesterPhase == TesterPhase.ShowingBars)
                 {
                     yield return ControlFactory.Text(
                         "LOOK AT THE CAMERA SCREEN NOW",
@@ -1244,7 +1244,7 @@ sealed class Pages(
                 break;
 
             // The user's yes or no goes back to the store as a boolean.
-            case TesterPhase.Answer:
+            case TesterPhase.AskScreen:
                 yield return ControlFactory.Semibold(
                     "Did colour bars appear on the camera screen?",
                     18);

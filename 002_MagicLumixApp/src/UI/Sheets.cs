@@ -57,36 +57,36 @@ internal sealed class Sheets(ActivationStore store)
         get
         {
             // In uninstall, KeepPowered turns the idle-type phases into "READ FIRMWARE".
-            // DryRunPassed has three headings: a passed dry run, FoundState 0, or anything else,
+            // Found has three headings: a passed dry run, FoundState 0, or anything else,
             // including a null FoundState, which gives "FIRMWARE READ". Phases not listed, such as
-            // Uninstalled, fall to the last arm.
+            // Removed, fall to the last arm.
             if (_store.Operation == CameraOperation.Uninstall)
                 return _store.Phase switch
                 {
-                    ActivationPhase.Idle or ActivationPhase.Permission or ActivationPhase.Ready or ActivationPhase.Finished
+                    ActivationPhase.Connect or ActivationPhase.WaitingForCamera or ActivationPhase.NeedsCard or ActivationPhase.Active
                         => _store.KeepPowered ? "READ FIRMWARE" : "UNINSTALL PRO MODE",
-                    ActivationPhase.Preparing => "CHECKING CAMERA",
-                    ActivationPhase.DryRunPassed => _store.DryRunPassed ? "DRY RUN PASSED" : _store.FoundState == 0 ? "ORIGINAL FIRMWARE" : "FIRMWARE READ",
-                    ActivationPhase.WaitingForReplug or ActivationPhase.Replugging => "RECONNECT USB",
+                    ActivationPhase.Checking => "CHECKING CAMERA",
+                    ActivationPhase.Found => _store.DryRunPassed ? "DRY RUN PASSED" : _store.FoundState == 0 ? "ORIGINAL FIRMWARE" : "FIRMWARE READ",
+                    ActivationPhase.Reconnect or ActivationPhase.VerifyReconnect => "RECONNECT USB",
                     ActivationPhase.Installing => _store.DryRun ? "DRY RUN" : "UNINSTALLING",
-                    ActivationPhase.DeletingState => "VERIFYING FIRMWARE",
-                    ActivationPhase.NeedsAttention => "KEEP CAMERA POWERED",
+                    ActivationPhase.VerifyingStorage => "VERIFYING FIRMWARE",
+                    ActivationPhase.Recovery => "KEEP CAMERA POWERED",
                     _ => "PRO MODE UNINSTALLED"
                 };
             // During install, a pending card transfer overrides every phase heading.
             if (_store.CardNeedsTransfer) return "SD CARD READY";
-            // Any install phase not listed, for example DryRunPassed or Uninstalled, falls through
+            // Any install phase not listed, for example Found or Removed, falls through
             // to the last arm's text.
             return _store.Phase switch
             {
-                ActivationPhase.Idle or ActivationPhase.Permission => "Ready for camera",
-                ActivationPhase.Preparing => "CHECKING CAMERA",
-                ActivationPhase.Ready => "PREPARE SD CARD",
-                ActivationPhase.WaitingForReplug or ActivationPhase.Replugging => "RECONNECT USB",
-                ActivationPhase.DeletingState => "VERIFYING FIRMWARE",
-                ActivationPhase.NeedsAttention => "INSTALLATION STOPPED",
+                ActivationPhase.Connect or ActivationPhase.WaitingForCamera => "Ready for camera",
+                ActivationPhase.Checking => "CHECKING CAMERA",
+                ActivationPhase.NeedsCard => "PREPARE SD CARD",
+                ActivationPhase.Reconnect or ActivationPhase.VerifyReconnect => "RECONNECT USB",
+                ActivationPhase.VerifyingStorage => "VERIFYING FIRMWARE",
+                ActivationPhase.Recovery => "INSTALLATION STOPPED",
                 ActivationPhase.Installing => "INSTALLING",
-                ActivationPhase.Finished => _store.LauncherConfirmed ? "MAGIC LUMIX READY" : "OPEN MAGIC LUMIX",
+                ActivationPhase.Active => _store.LauncherConfirmed ? "MAGIC LUMIX READY" : "OPEN MAGIC LUMIX",
                 _ => "PRO MODE UNINSTALLED"
             };
         }
@@ -98,7 +98,7 @@ internal sealed class Sheets(ActivationStore store)
     private static TextBlock T(string text) => ControlFactory.Text(text);
 
     /// <summary>
-    /// Pink semibold warning, reused by both uninstall pages and NeedsAttention so the wording
+    /// Pink semibold warning, reused by both uninstall pages and Recovery so the wording
     /// stays identical.
     /// </summary>
     private Control KeepPoweredNote() => ControlFactory.Text(
@@ -110,7 +110,7 @@ internal sealed class Sheets(ActivationStore store)
         14, Palette.Pink, FontWeight.SemiBold);
 
     /// <summary>
-    /// Yields the waiting area shown during Permission: a warning line when the store says the user
+    /// Yields the waiting area shown during WaitingForCamera: a warning line when the store says the user
     /// must act, otherwise a spinner with dim status text.
     /// </summary>
     private IEnumerable<Control> CameraWait()
@@ -176,9 +176,9 @@ internal sealed class Sheets(ActivationStore store)
         // The heading computed by the Heading property, so it follows the same phase rules as the
         // page body below.
         pages.Add(new LauncherText(Heading));
-        // The pre-install checklist shows only for an install in Normal mode while Idle. It tests
-        // Mode, not RequestedMode, which the subtitle and the Finished steps use.
-        if (_store.Operation == CameraOperation.Install && _store.Mode == InstallationMode.Normal && _store.Phase == ActivationPhase.Idle)
+        // The pre-install checklist shows only for an install in Standard mode while Connect. It tests
+        // Mode, not RequestedMode, which the subtitle and the Active steps use.
+        if (_store.Operation == CameraOperation.Install && _store.Mode == InstallationMode.Standard && _store.Phase == ActivationPhase.Connect)
         {
             pages.Add(ControlFactory.Check("Battery is at least 50% charged", _store.BatteryConfirmed, v => _store.BatteryConfirmed = v));
             pages.Add(ControlFactory.Check("Sleep Mode is off, so the camera cannot switch itself off (Setup menu, Economy)",
@@ -209,14 +209,14 @@ internal sealed class Sheets(ActivationStore store)
             // accompany it.
             if (ControlFactory.AsksForReplug(error)) pages.Add(ControlFactory.Replug());
         }
-        // Close button label by phase: Permission gives "Cancel"; WaitingForReplug gives "Hide"
-        // for an uninstall with KeepPowered and "Stop setup" otherwise; Finished or Uninstalled
+        // Close button label by phase: WaitingForCamera gives "Cancel"; Reconnect gives "Hide"
+        // for an uninstall with KeepPowered and "Stop setup" otherwise; Active or Removed
         // give "Done"; every other phase gives "Close". Each label calls CloseWizard, and the
         // button is disabled while the store is Busy.
-        pages.Add(Right(ControlFactory.Button(_store.Phase == ActivationPhase.Permission ? "Cancel"
-            : _store.Phase == ActivationPhase.WaitingForReplug
+        pages.Add(Right(ControlFactory.Button(_store.Phase == ActivationPhase.WaitingForCamera ? "Cancel"
+            : _store.Phase == ActivationPhase.Reconnect
                 ? _store.Operation == CameraOperation.Uninstall && _store.KeepPowered ? "Hide" : "Stop setup"
-                : _store.Phase is ActivationPhase.Finished or ActivationPhase.Uninstalled
+                : _store.Phase is ActivationPhase.Active or ActivationPhase.Removed
                     ? "Done" : "Close", _store.CloseWizard, !_store.Busy, bordered: true)));
         return ControlFactory.Vertical(24, [.. pages]);
     }
@@ -229,13 +229,13 @@ internal sealed class Sheets(ActivationStore store)
     {
         switch (_store.Phase)
         {
-            // Idle and Permission share the service-mode instructions. Permission adds the camera
-            // wait and, if the card is not ready yet, a card button; Idle shows Start install,
+            // Connect and WaitingForCamera share the service-mode instructions. WaitingForCamera adds the camera
+            // wait and, if the card is not ready yet, a card button; Connect shows Start install,
             // enabled by PrimaryEnabled.
-            case ActivationPhase.Idle or ActivationPhase.Permission:
+            case ActivationPhase.Connect or ActivationPhase.WaitingForCamera:
                 yield return T("First, enter service mode on your LUMIX. For the S9 hold Playback + AF-ON + Down (on d-pad) all at the same time, while flicking the power switch from off to on. It helps to put the camera face down (lens first) and use two hands (a left hand finger on down key). Use a battery with at least 40-50% charge remaining. For other LUMIX cameras service mode is activated as follows:");
                 yield return ControlFactory.Link("Magic Lumix Service Mode Help", "https://www.torbeto.com/magic-lumix-service-mode-instructions/");
-                if (_store.Phase == ActivationPhase.Permission)
+                if (_store.Phase == ActivationPhase.WaitingForCamera)
                 {
                     foreach (var control in CameraWait()) yield return control;
                     if (!_store.CardIsReady)
@@ -246,12 +246,12 @@ internal sealed class Sheets(ActivationStore store)
                 yield break;
             // Progress view for the three working phases; the console view is added only once the
             // store holds at least one line.
-            case ActivationPhase.Preparing or ActivationPhase.Installing or ActivationPhase.DeletingState:
+            case ActivationPhase.Checking or ActivationPhase.Installing or ActivationPhase.VerifyingStorage:
                 yield return ControlFactory.Horizontal(14, ControlFactory.Spinner(), T(_store.Status));
                 if (_store.ConsoleLines.Count > 0)
                     yield return ControlFactory.Terminal(_store.ConsoleLines);
                 break;
-            case ActivationPhase.Ready:
+            case ActivationPhase.NeedsCard:
                 // ReleaseSelection.Tester chooses the shorter instruction, which leaves out the
                 // feature-selection steps.
                 yield return T(ReleaseSelection.Tester
@@ -261,14 +261,14 @@ internal sealed class Sheets(ActivationStore store)
                 break;
             // The app keeps running and waits for the same camera to return after replug; nothing
             // here needs a click.
-            case ActivationPhase.WaitingForReplug:
+            case ActivationPhase.Reconnect:
                 yield return T("Leave the camera switched on.");
                 yield return ControlFactory.Replug();
                 yield return T("Installation will continue automatically.");
                 yield return ControlFactory.Horizontal(12, ControlFactory.Spinner(), ControlFactory.Text("Waiting for the same camera…", 12, Palette.Dim));
                 break;
             // During read-back the fallback text and button appear only if the store offers them.
-            case ActivationPhase.Replugging:
+            case ActivationPhase.VerifyReconnect:
                 yield return T("Keep the camera on.");
                 yield return ControlFactory.Replug();
                 yield return T("The app will read back and verify the installed firmware before asking you to restart.");
@@ -277,22 +277,22 @@ internal sealed class Sheets(ActivationStore store)
                 break;
             // Read firmware here calls OpenUninstall, which switches to the read-only firmware
             // check, enabled only when CanOpenUninstall is true.
-            case ActivationPhase.NeedsAttention:
+            case ActivationPhase.Recovery:
                 yield return T("Keep the camera powered. Use the session report to inspect the stopped installation before attempting recovery. To see what state the firmware is in, choose Read firmware. That only reads; it changes nothing.");
                 yield return ControlFactory.Button("Open session report", _store.ShowReport, bordered: false);
                 yield return ControlFactory.Button("Read firmware", _store.OpenUninstall, _store.CanOpenUninstall, bordered: true);
                 break;
-            // The guarded case comes before the plain Finished case below, which would otherwise
-            // catch every Finished state first.
-            case ActivationPhase.Finished when _store.LauncherConfirmed:
+            // The guarded case comes before the plain Active case below, which would otherwise
+            // catch every Active state first.
+            case ActivationPhase.Active when _store.LauncherConfirmed:
                 yield return T(ReleaseSelection.LaunchInstruction);
                 yield return Report();
                 break;
-            case ActivationPhase.Finished:
-                // Restart steps depend on RequestedMode: any mode other than Normal only needs an
-                // off and on; Normal needs the battery out for 30 seconds. Both append the store's
+            case ActivationPhase.Active:
+                // Restart steps depend on RequestedMode: any mode other than Standard only needs an
+                // off and on; Standard needs the battery out for 30 seconds. Both append the store's
                 // feature summary.
-                yield return T(_store.RequestedMode != InstallationMode.Normal
+                yield return T(_store.RequestedMode != InstallationMode.Standard
                     ? "1. Disconnect USB.\n2. Switch the camera off and on normally, without holding any buttons. Keep the battery and SD card inserted.\n3. " + ReleaseSelection.LaunchInstruction + "\n" +
                       "Included: " + _store.FeatureSummary + "."
                     : "1. Switch the camera off and disconnect USB.\n2. Remove the battery for 30 seconds, then reinsert it. Keep the SD card inserted.\n3. Switch on normally, without holding any buttons. " + ReleaseSelection.LaunchInstruction + "\n" +
@@ -303,7 +303,7 @@ internal sealed class Sheets(ActivationStore store)
                 yield return ControlFactory.Button("Launcher is visible", _store.ConfirmLauncher, bordered: false);
                 yield return Report();
                 break;
-            // Phases with no install page, such as DryRunPassed and Uninstalled, yield nothing,
+            // Phases with no install page, such as Found and Removed, yield nothing,
             // leaving just the header, error and close button.
             default:
                 yield break;
@@ -319,7 +319,7 @@ internal sealed class Sheets(ActivationStore store)
         {
             // Four phases share one intro with three variants, chosen in order: KeepPowered, then
             // Continuing, then the full fresh-start steps with the card-out warning.
-            case ActivationPhase.Idle or ActivationPhase.Permission or ActivationPhase.Ready or ActivationPhase.Finished:
+            case ActivationPhase.Connect or ActivationPhase.WaitingForCamera or ActivationPhase.NeedsCard or ActivationPhase.Active:
                 if (_store.KeepPowered)
                 {
                     yield return KeepPoweredNote();
@@ -343,16 +343,16 @@ internal sealed class Sheets(ActivationStore store)
                         "4. Hold Playback + AF-ON + Down (on d-pad) while flicking the power switch from off to on.\n" +
                         "5. Wait one minute, then connect the USB cable to your PC.");
                 }
-                // Permission replaces the Read firmware button with the camera wait; the other
+                // WaitingForCamera replaces the Read firmware button with the camera wait; the other
                 // three phases show the button, disabled while Busy.
-                if (_store.Phase == ActivationPhase.Permission)
+                if (_store.Phase == ActivationPhase.WaitingForCamera)
                     foreach (var control in CameraWait()) yield return control;
                 else
                     yield return ControlFactory.Button("Read firmware", () => _store.StartFirmwareRead(), !_store.Busy, bordered: false);
                 break;
             // Three outcomes: a passed dry run, a firmware state the store found, or neither,
             // which yields nothing.
-            case ActivationPhase.DryRunPassed:
+            case ActivationPhase.Found:
                 // After a passed dry run, Read firmware calls ContinueAfterDryRun rather than
                 // StartFirmwareRead.
                 if (_store.DryRunPassed)
@@ -436,29 +436,29 @@ internal sealed class Sheets(ActivationStore store)
                 }
                 break;
             // Same progress view as install, plus a warning to keep power and USB connected.
-            case ActivationPhase.Preparing or ActivationPhase.Installing or ActivationPhase.DeletingState:
+            case ActivationPhase.Checking or ActivationPhase.Installing or ActivationPhase.VerifyingStorage:
                 yield return ControlFactory.Horizontal(14, ControlFactory.Spinner(), T(_store.Status));
                 yield return ControlFactory.Text("Keep USB and the battery connected. Do not switch the camera off.", 12, Palette.Dim);
                 if (_store.ConsoleLines.Count > 0)
                     yield return ControlFactory.Terminal(_store.ConsoleLines);
                 yield break;
-            case ActivationPhase.WaitingForReplug:
+            case ActivationPhase.Reconnect:
                 yield return T("Leave the camera switched on.");
                 yield return ControlFactory.Replug();
                 // The text names whichever run is active, taken from the store's DryRun flag.
                 yield return T((_store.DryRun ? "The dry run" : "The uninstall") + " continues automatically. The camera can take up to a minute to answer.");
                 yield return ControlFactory.Horizontal(12, ControlFactory.Spinner(), ControlFactory.Text("Waiting for the same camera…", 12, Palette.Dim));
                 break;
-            case ActivationPhase.Replugging:
+            case ActivationPhase.VerifyReconnect:
                 yield return T("Keep the camera on.");
                 yield return ControlFactory.Replug();
                 yield return T("The app reads back the firmware and compares every byte with the original.");
                 yield return ControlFactory.Spinner();
                 foreach (var control in VerifyFallback()) yield return control;
                 break;
-            // Unlike the install NeedsAttention page, Read firmware is the primary button here and
+            // Unlike the install Recovery page, Read firmware is the primary button here and
             // the report is secondary.
-            case ActivationPhase.NeedsAttention:
+            case ActivationPhase.Recovery:
                 yield return KeepPoweredNote();
                 yield return T("To see what state the firmware is in, choose Read firmware. That only reads; it changes nothing.");
                 yield return ControlFactory.Button("Read firmware", _store.OpenUninstall, _store.CanOpenUninstall, bordered: false);
@@ -466,7 +466,7 @@ internal sealed class Sheets(ActivationStore store)
                 yield break;
             // VerificationDeferred chooses between the deferred-check text and the full read-back
             // confirmation.
-            case ActivationPhase.Uninstalled:
+            case ActivationPhase.Removed:
                 yield return T(_store.VerificationDeferred
                     ? "The camera checked every byte of the restored firmware itself. The USB read-back was put off: to confirm it, start the " +
                       "camera in service mode after step 2 and choose Uninstall Pro mode again."
