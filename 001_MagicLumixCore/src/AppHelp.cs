@@ -14,7 +14,7 @@ namespace MagicLumix.Core;
 
 public static class AppHelp
 {
-    public static readonly Uri Url = new("https://www.torbeto.com/magic-lumix/provisioning/app-help");
+    public static readonly Uri Url = new("https://www.torbeto.example/magic-lumix/provisioning/app-help");
     public const int MaxLength = 20_000;
 
     public abstract record Block;

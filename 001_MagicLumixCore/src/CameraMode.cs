@@ -88,7 +88,7 @@ public sealed record WelcomeFeatures(int Schema, string Product, WelcomeFeatureI
 
 public sealed class WelcomeService
 {
-    public static readonly Uri FeaturesUrl = new("https://www.torbeto.com/magic-lumix/provisioning/features");
+    public static readonly Uri FeaturesUrl = new("https://www.torbeto.example/magic-lumix/provisioning/features");
     readonly HttpClient client = TORBETO.Client(TimeSpan.FromSeconds(30));
 
     public static Uri Url(string version, int build)
@@ -96,7 +96,7 @@ public sealed class WelcomeService
         // Runs on the version before it goes into the URL path. Its result is not used.
         AppRelease.VersionParts(version);
         if (build <= 0) throw new CameraError("Invalid installer build", false);
-        return new Uri($"https://www.torbeto.com/magic-lumix/provisioning/welcome/{version}/{build}");
+        return new Uri($"https://www.torbeto.example/magic-lumix/provisioning/welcome/{version}/{build}");
     }
 
     public async Task<WelcomeFeatures> Features()

@@ -87,7 +87,7 @@ public sealed record ProvisioningPackage(string ReleaseId, string Version, strin
         // features, so every feature reaching the mask has a bit.
         if (!Features.SequenceEqual(ordered) || !ReleaseFeatures.SequenceEqual(OrderedFeatures.Where(ReleaseFeatures.Contains)) ||
             !Features.All(ReleaseFeatures.Contains) ||
-            Build <= 0 || !Hex64(Token) || DownloadBaseURL != "https://www.torbeto.com/magic-lumix/provisioning/files/" ||
+            Build <= 0 || !Hex64(Token) || DownloadBaseURL != "https://www.torbeto.example/magic-lumix/provisioning/files/" ||
             ParseDate(ExpiresAt) is not { } expiry || expiry <= DateTimeOffset.UtcNow ||
             Files.Length != names.Count || !names.SetEquals(Programs(Features).Concat(CardBundle.NoticeNames)) ||
             Files.Any(f => f.Bytes is < 1 or > 67108864 || !Hex64(f.Sha256)) ||
