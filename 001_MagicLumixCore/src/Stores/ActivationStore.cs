@@ -89,6 +89,7 @@ public sealed class ActivationStore : Observable
     /// returns early.
     /// </summary>
     private readonly ICameraSession? service;
+    internal ICameraSession? Service => service;
     private bool driverSetupRunning;
 
     /// <summary>

@@ -25,6 +25,7 @@ namespace MagicLumix.App.UI;
 internal sealed class MainWindow : Window
 {
 	readonly ActivationStore store = new();
+	internal ActivationStore Store => store;
 	readonly WelcomeStore welcome = new();
 	readonly UpdateStore updates = new();
 	readonly AppHelpStore help = new();
