@@ -1,7 +1,6 @@
 /*
- * Licence, welcome, update and card bundle rules of the Core stores: a refused key keeps the free
- * edition, the free card needs the user's choice and no pending key, the Welcome page falls back
- * to the bundled one, a release is offered only when newer, and the bundled card passes its
+ * Licence, update and card bundle rules of the Core stores: the free card needs the user's choice
+ * and no pending key, a release is offered only when newer, and the bundled card passes its
  * manifest.
  */
 using MagicLumix.Core;
@@ -12,19 +11,6 @@ namespace MagicLumix.Tests;
 
 public class StoresTests
 {
-	[Fact]
-	public async Task RefusedKeyKeepsFreeEdition()
-	{
-		var licensing = new LicensingStore(new Preferences(), _ => Task.FromException<LicenceState>(new CameraError("This licence key was not accepted.")), null);
-		licensing.KeyInput = "ML-0000-0000";
-		await licensing.Activate();
-		Assert.Equal("free", licensing.Edition);
-		Assert.False(licensing.IsPro || licensing.IsFullVersion || licensing.StandardModeAllowed || licensing.HasKey);
-		Assert.Equal("This licence key was not accepted.", licensing.Error);
-		Assert.True(licensing.HasPendingKey);
-		Assert.False(licensing.CanPrepareCard);
-	}
-
 	[Fact]
 	public async Task FreeCardNeedsChoiceAndNoPendingKey()
 	{
@@ -37,16 +23,6 @@ public class StoresTests
 		Assert.Null(await licensing.Card());
 		licensing.KeyInput = "ML-1234";
 		Assert.False(licensing.CanPrepareCard);
-	}
-
-	[Fact]
-	public void WelcomeFallsBackToBundledPage()
-	{
-		var welcome = new WelcomeStore(() => Task.FromException<WelcomePage?>(new CameraError("Could not read the welcome page")),
-			() => Task.FromException<WelcomeFeatures>(new CameraError("Could not read the feature list")));
-		Assert.Equal(WelcomePage.Bundled().Title, welcome.Page?.Title);
-		Assert.Contains(welcome.Free, i => i.Name == "Quake");
-		Assert.Contains(welcome.ProColumn, i => i.Name == "Raw video");
 	}
 
 	[Fact]

@@ -62,7 +62,8 @@ public class VendorServerTests(VendorFixture vendor)
 		var licensing = new LicensingStore(new Preferences(), true) { KeyInput = "ML-1234-5678-9ABC" };
 		await licensing.Activate();
 		Assert.Equal("This licence key was not accepted. Check the key and try again.", licensing.Error);
-		Assert.False(licensing.IsFullVersion);
+		Assert.Equal("free", licensing.Edition);
+		Assert.False(licensing.IsFullVersion || licensing.IsPro || licensing.StandardModeAllowed || licensing.HasKey || licensing.CanPrepareCard);
 		await Assert.ThrowsAsync<CameraError>(() => new ProvisioningService("2.1.0", 7).Card("ML-1234-5678-9ABC"));
 	}
 
