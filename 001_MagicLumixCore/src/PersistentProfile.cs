@@ -55,7 +55,7 @@ public sealed class PersistentProfile
 
 	public PersistentProfile()
 	{
-		byte[] Read(string name) => BundledData.Read(FirmwareVersion.V21.ResourcePrefix + name);
+		Func<string, byte[]> Read = new FirmwareProfile().Resource;
 		Definition = JsonSerializer.Deserialize<DefinitionData>(Read("persistent.json"), FirmwareProfile.DefinitionOptions) ?? throw new CameraError("Missing bundled file: persistent.json");
 		BlockVerifier = Read("verify.bin");
 		InstallBlobs = Definition.Install.Select(s => Read(s.File)).ToList();
@@ -68,10 +68,14 @@ public sealed class PersistentProfile
 		int index = Definition.States.FindIndex(s => s.Blocks.Select(b => b.Fnv).SequenceEqual(fnvs));
 		return index < 0 ? null : index;
 	}
-	int? Match(byte[][] blocks)
+	/// <summary>Hashes the blocks once, saves the hashes and the matching state under name and returns that state, or null for none.</summary>
+	int? Match(byte[][] blocks, Action<string, byte[]> save, string name)
 	{
-		int index = Definition.States.FindIndex(s => s.Blocks.Select(b => b.Sha256).SequenceEqual(blocks.Select(Bytes.Sha256)));
-		return index < 0 ? null : index;
+		var hashes = blocks.Select(Bytes.Sha256).ToArray();
+		int index = Definition.States.FindIndex(s => s.Blocks.Select(b => b.Sha256).SequenceEqual(hashes));
+		int? state = index < 0 ? null : index;
+		save(name, Json.Sorted(new { State = state, Blocks = hashes }));
+		return state;
 	}
 	/// <summary>
 	/// Reads every block in full twice, 32 pages at a time, and requires both readings to agree;
@@ -95,11 +99,7 @@ public sealed class PersistentProfile
 	}
 	/// <summary>Saves the hashes read under label + ".json" and returns the matching state, or null for none.</summary>
 	public int? IdentifyStorage(Func<ulong, int, byte[]> read, Action<string, byte[]> save, Action<string> progress, string message, string label)
-	{
-		var blocks = ReadBlocks(read, progress, message); int? state = Match(blocks);
-		save(label + ".json", Json.Sorted(new { State = state, Blocks = blocks.Select(Bytes.Sha256).ToArray() }));
-		return state;
-	}
+		=> Match(ReadBlocks(read, progress, message), save, label + ".json");
 	/// <summary>
 	/// Requires state 8 when installed, else state 0; before an installation the three blocks are
 	/// saved first as the storage backup.
@@ -107,8 +107,7 @@ public sealed class PersistentProfile
 	public void VerifyStorage(bool installed, Func<ulong, int, byte[]> read, Action<string, byte[]> save, Action<string> progress)
 	{
 		var blocks = ReadBlocks(read, progress, installed ? "Verifying the installation in the stored firmware" : "Checking the stored firmware before installation");
-		int? state = Match(blocks);
-		save(installed ? "storage-after-install.json" : "storage-before-install.json", Json.Sorted(new { State = state, Blocks = blocks.Select(Bytes.Sha256).ToArray() }));
+		int? state = Match(blocks, save, installed ? "storage-after-install.json" : "storage-before-install.json");
 		if (!installed) for (int i = 0; i < blocks.Length; i++) save($"storage-before-install-block{i}.bin", blocks[i]);
 		if (state != (installed ? PersistentState.Complete : PersistentState.Original))
 			throw new CameraError(installed ? "The stored firmware does not read as a complete Pro mode installation" : "The stored firmware is not the original S9 " + FirmwareVersion.V21.RawValue + " firmware");
