@@ -77,6 +77,22 @@ public class AppTests
 	}
 
 	[AvaloniaFact]
+	public void RebuildKeepsTheScrolledPageWhereItWas()
+	{
+		var window = new MainWindow(["Help"]);
+		window.Show();
+		var page = window.GetLogicalDescendants().OfType<ScrollViewer>().First();
+		page.Offset = new Vector(0, 100);
+		window.Store.Status = "polled";
+		Dispatcher.UIThread.RunJobs();
+		Assert.Equal(100, page.Offset.Y);
+		window.Store.Section = WorkspaceSection.Tester;
+		Dispatcher.UIThread.RunJobs();
+		Assert.Equal(0, page.Offset.Y);
+		window.Close();
+	}
+
+	[AvaloniaFact]
 	public void DisclaimerIsAcceptedOnlyWhileTicked()
 	{
 		var store = Store();

@@ -55,6 +55,10 @@ internal sealed class MainWindow : Window
 	/// taken for the user's choice.
 	/// </summary>
 	bool syncing;
+	/// <summary>
+	/// The section whose page the scroller shows; a rebuild of the same section keeps its offset.
+	/// </summary>
+	WorkspaceSection? shown;
 
 	public MainWindow(string[] arguments)
 	{
@@ -135,7 +139,12 @@ internal sealed class MainWindow : Window
 		syncing = false;
 		// The licence key box outlives its page; it gets the focus back if it had it.
 		var focused = FocusManager?.GetFocusedElement() as Control;
+		var offset = store.Section == shown ? page.Offset : default;
 		page.Content = pages.Build(store.Section);
+		shown = store.Section;
+		// New content sets the scroller back to the top; once it is measured, the offset returns.
+		page.UpdateLayout();
+		page.Offset = offset;
 		bar.Child = store.Section == WorkspaceSection.Activate ? pages.ActivationBar() : null;
 		sheet.Child = !store.LegalDisclaimerAccepted ? sheets.Disclaimer(Rebuild)
 			: store.WizardPresented ? sheets.Wizard()
