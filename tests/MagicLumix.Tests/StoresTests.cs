@@ -23,6 +23,9 @@ public class StoresTests
 		Assert.Null(await licensing.Card());
 		licensing.KeyInput = "ML-1234";
 		Assert.False(licensing.CanPrepareCard);
+		// Choosing free features again drops the typed key that was not activated.
+		licensing.UseFree();
+		Assert.True(licensing.CanPrepareCard);
 	}
 
 	[Fact]

@@ -74,6 +74,7 @@ public sealed class LicensingStore : Observable
 		if (Busy) return;
 		freeChosen = true;
 		preferences.Set(FreeChosenKey, true);
+		if (HasPendingKey) KeyInput = "";
 		Error = null;
 		Status = "Free version selected. Your SD card gets the free features.";
 		AccessRevision++;
