@@ -4,6 +4,8 @@
  *   xvfb-run -a dotnet run --project stubs/SimulatedS9 [-- --card DIR] [app arguments]
  * The camera starts stock, in service mode, with DIR (default: SimulatedS9/card in the temp
  * folder) as its SD card; a folder chosen in the app's card picker becomes the card in the camera.
+ * Step 1 copies to a card on Windows only, so a card with no S9AUTO.BIN gets the free card at start,
+ * through the copy that Step 1 runs after its volume check.
  * Each replug the app asks for happens by itself on the next scan.
  */
 using Avalonia;
@@ -24,9 +26,16 @@ internal static class Program
 		var card = Path.GetFullPath(at >= 0 && at + 1 < args.Length ? args[at + 1] : Path.Combine(Path.GetTempPath(), "SimulatedS9", "card"));
 		if (at >= 0) args = [.. args[..at], .. args[Math.Min(at + 2, args.Length)..]];
 		Directory.CreateDirectory(card);
+		var filled = !File.Exists(Path.Combine(card, "S9AUTO.BIN"));
+		if (filled)
+		{
+			var files = new CardBundle().Files;
+			var backup = Path.Combine(CardPreparation.DataRoot, "Card Backups", Guid.NewGuid().ToString().ToUpperInvariant());
+			CardPreparation.Copy(files, card, backup, files.Select(f => f.Name).ToArray(), true);
+		}
 		var camera = new Camera(card);
 		App.Arguments = args;
-		Console.WriteLine($"Simulated S9 {camera.Serial} in service mode, SD card {card}");
+		Console.WriteLine($"Simulated S9 {camera.Serial} in service mode, SD card {card}{(filled ? " (free card copied onto it)" : "")}");
 		return AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace().AfterSetup(builder =>
 		{
 			if (builder.Instance?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop) return;
