@@ -114,7 +114,10 @@ public sealed class ReleaseService
         // An existing file for the same version and build is never overwritten; the caller gets an
         // error instead.
         if (File.Exists(destination)) throw new CameraError("Update destination already exists");
-        await File.WriteAllBytesAsync(destination, bytes, cancel).ConfigureAwait(false);
+        // A write that is cancelled or fails removes its partial file, so a later download of the
+        // same release can write it again.
+        try { await File.WriteAllBytesAsync(destination, bytes, cancel).ConfigureAwait(false); }
+        catch { File.Delete(destination); throw; }
         return destination;
     }
 }
