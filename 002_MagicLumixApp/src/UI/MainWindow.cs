@@ -142,15 +142,16 @@ internal sealed class MainWindow : Window
 		var offset = store.Section == shown ? page.Offset : default;
 		page.Content = pages.Build(store.Section);
 		shown = store.Section;
-		// New content sets the scroller back to the top; once it is measured, the offset returns.
-		page.UpdateLayout();
-		page.Offset = offset;
 		bar.Child = store.Section == WorkspaceSection.Activate ? pages.ActivationBar() : null;
 		sheet.Child = !store.LegalDisclaimerAccepted ? sheets.Disclaimer(Rebuild)
 			: store.WizardPresented ? sheets.Wizard()
 			: sessionShown ? sheets.Session(() => { sessionShown = false; Rebuild(); })
 			: null;
 		overlay.IsVisible = sheet.Child != null;
+		// New content sets the scroller back to the top; once the whole window is measured with the
+		// new page, bar and sheet, the offset returns.
+		page.UpdateLayout();
+		page.Offset = offset;
 		if (focused != null && focused.GetVisualRoot() == this) focused.Focus();
 	}
 }
