@@ -3,6 +3,7 @@
  * into the newline-terminated UTF-8 bytes written to the card.
  */
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace MagicLumix.Core
@@ -26,17 +27,12 @@ namespace MagicLumix.Core
             while (lines.Count > 1 && lines[^1] == "")
                 lines.RemoveAt(lines.Count - 1);
             if (lines.Count == 0 || lines[0].Trim(' ', '\t').Length == 0 || lines.Count > 24
-                || !lines.All(l => new StringInfoLength(l).Length <= 46 && l.All(Characters.Contains)))
+                || !lines.All(l => new StringInfo(l).LengthInTextElements <= 46 && l.All(Characters.Contains)))
                 return null;
             // Lines are rejoined with \n plus a final \n, so "a\r\nb" becomes the four bytes a,
             // \n, b, \n.
             var data = Bytes.Utf8(string.Join("\n", lines) + "\n");
             return data.Length > 1024 ? null : data;
-        }
-
-        private readonly record struct StringInfoLength(string Text)
-        {
-            public int Length => Text.Length;
         }
     }
 }
