@@ -111,22 +111,22 @@ public sealed class CameraService : ICameraSession {
 		}
 		return profile;
 	}
-	static (byte[] current, byte[] before, byte[] beforePlus) SelectorBefore(UsbTransport usb, string alreadyChanged) {
+	static (byte[] current, byte[] saved, byte[] savedPlus) SelectorBefore(UsbTransport usb, string alreadyChanged) {
 		// The live configuration and both saved copies, read with argument 17 and without it, must
 		// all have zero at bytes 1664 and 1665; the three arrays are returned as the snapshots
 		// that SetSelector compares against.
-		var before = usb.Read(ServicePackets.Config(true)); if (before[1664] != 0 || before[1665] != 0) throw new CameraError(alreadyChanged);
-		byte[] b0 = usb.Read(ServicePackets.Config(false)), b1 = usb.Read(ServicePackets.Config(false, 17)); if (b0[1664]!=0||b0[1665]!=0||b1[1664]!=0||b1[1665]!=0) throw new CameraError("A saved USB selector differs from stock");
-		return (before, b0, b1);
+		var current = usb.Read(ServicePackets.Config(true)); if (current[1664] != 0 || current[1665] != 0) throw new CameraError(alreadyChanged);
+		byte[] saved = usb.Read(ServicePackets.Config(false)), savedPlus = usb.Read(ServicePackets.Config(false, 17)); if (saved[1664]!=0||saved[1665]!=0||savedPlus[1664]!=0||savedPlus[1665]!=0) throw new CameraError("A saved USB selector differs from stock");
+		return (current, saved, savedPlus);
 	}
-	static void SetSelector(UsbTransport usb, (byte[] current, byte[] before, byte[] beforePlus) before) {
+	static void SetSelector(UsbTransport usb, (byte[] current, byte[] saved, byte[] savedPlus) before) {
 		// The selector command must answer with ten zero bytes before anything is read back.
 		if (!Bytes.Same(usb.Exchange(ServicePackets.Selector(1), 1), new byte[10])) throw new CameraError("USB selector command returned an error");
 		// The live configuration afterwards must equal the snapshot with only byte 1664 set to 1,
 		// so a change to any other byte is caught.
 		var after = usb.Read(ServicePackets.Config(true)); var expected = (byte[])before.current.Clone(); expected[1664]=1; if (!Bytes.Same(after, expected)) throw new CameraError("USB selector verification failed");
 		// Both saved copies must still match their snapshots byte for byte.
-		if (!Bytes.Same(usb.Read(ServicePackets.Config(false)), before.before) || !Bytes.Same(usb.Read(ServicePackets.Config(false,17)), before.beforePlus)) throw new CameraError("Saved configuration comparison failed");
+		if (!Bytes.Same(usb.Read(ServicePackets.Config(false)), before.saved) || !Bytes.Same(usb.Read(ServicePackets.Config(false,17)), before.savedPlus)) throw new CameraError("Saved configuration comparison failed");
 	}
 	IConsoleIO Console(CameraDevice device, InstallationMode mode, SessionLog log) {
 		if (device.Ports.Count == 0) throw new CameraError("No USB console found");
@@ -144,12 +144,12 @@ public sealed class CameraService : ICameraSession {
 			Unique(device, true);
 			using var usb = Usb(device);
 			progress("Identifying the firmware and checking the original loader sites");
-			var checked_ = CheckFirmware(usb);
+			var checkedProfile = CheckFirmware(usb);
 			// A selector that is already non-zero stops inspection, because SelectorBefore in
 			// EnableConsole would reject it later anyway.
 			var before = usb.Read(ServicePackets.Config(true)); if (before[1664] != 0 || before[1665] != 0) throw new CameraError("USB selector is already changed. Fully power down before starting a new activation");
-			verifiedSerial = device.Serial; selectedProfile = checked_; log.Outcome("compatible", device.Serial, checked_.Version); progress("S9 firmware " + checked_.Version.RawValue + " verified. Ready to enable the USB console");
-			return checked_.Version;
+			verifiedSerial = device.Serial; selectedProfile = checkedProfile; log.Outcome("compatible", device.Serial, checkedProfile.Version); progress("S9 firmware " + checkedProfile.Version.RawValue + " verified. Ready to enable the USB console");
+			return checkedProfile.Version;
 		} catch (Exception e) { log.Outcome("inspection-failed", device.Serial, error: e.Message); throw; }
 	});
 	public Task EnableConsole(CameraDevice device, InstallationMode mode, bool batteryConfirmed, Action<string> progress) => Run(() => {
@@ -168,7 +168,7 @@ public sealed class CameraService : ICameraSession {
 			progress("Rechecking the firmware before the RAM selector change"); CheckFirmware(usb);
 			// Standard mode verifies the persistent storage first and needs a log, because Save is
 			// where the storage backup is kept.
-			if (mode == InstallationMode.Standard) { var j = log ?? throw new CameraError("Pro installation requires a session backup"); Persistent().VerifyStorage(false, (page, count) => usb.Read(ServicePackets.PersistentPages(page, count)), j.Save, progress); }
+			if (mode == InstallationMode.Standard) { var session = log ?? throw new CameraError("Pro installation requires a session backup"); Persistent().VerifyStorage(false, (page, count) => usb.Read(ServicePackets.PersistentPages(page, count)), session.Save, progress); }
 			var before = SelectorBefore(usb, "The console selector is no longer at its original value");
 			log?.Append("About to set only RAM word 9340 to 1"); log?.Outcome("selector-change-started", device.Serial, selectedProfile.Version);
 			try {
@@ -297,17 +297,16 @@ public sealed class CameraService : ICameraSession {
 		if (!batteryConfirmed) throw new CameraError("Confirm that the battery is at least 50% charged before uninstalling Pro mode");
 		// Needs a read of this camera with a state from 1 to 8; VerifyUninstall treats state 0 as
 		// the original firmware, so a stock camera is refused here.
-		if (awaitingUninstallVerification || readSerial != device.Serial || readState is not int state || state is < 1 or > 8 || log is null) throw new CameraError("Read the firmware in this camera first");
+		if (awaitingUninstallVerification || readSerial != device.Serial || readState is not int state || state is < 1 or > PersistentState.Complete || log is null) throw new CameraError("Read the firmware in this camera first");
 		uninstallSerial = null; uninstallState = null; uninstallDryRun = dryRun; log.Operation = dryRun ? "uninstall-dry-run" : "uninstall";
-		// Computed before the try so the catch can report the unchanged state and advice;
-		// likelyBoot is the negation of HasBooted.
-		var advice = PersistentUninstaller.Advice(state); var likelyBoot = !PersistentUninstaller.HasBooted(state);
+		// Computed before the try so the catch can report the unchanged state and advice.
+		var advice = PersistentUninstaller.Advice(state); var requiresRecovery = !PersistentUninstaller.HasBooted(state);
 		try {
 			Unique(device, true); using var usb = Usb(device); CheckIdentity(usb, "Camera identity changed");
 			progress("Enabling the USB console");
 			var before = SelectorBefore(usb, "The USB console selector is already changed");
 			log.Append("About to set only RAM word 9340 to 1"); log.Outcome("uninstall-selector-change-started", device.Serial, profile.Version); SetSelector(usb, before);
-		} catch (Exception error) { log.Outcome("uninstall-console-setup-stopped", device.Serial, profile.Version, error.Message); readSerial = null; readState = null; throw new CameraError(error.Message + "\nNo firmware write was sent; the firmware is as it was (" + PersistentProfile.Describe(state) + "). " + advice, likelyBoot); }
+		} catch (Exception error) { log.Outcome("uninstall-console-setup-stopped", device.Serial, profile.Version, error.Message); readSerial = null; readState = null; throw new CameraError(error.Message + "\nNo firmware write was sent; the firmware is as it was (" + PersistentProfile.Describe(state) + "). " + advice, requiresRecovery); }
 		// uninstallState carries the read state over to Uninstall, which passes it to the
 		// uninstaller.
 		selectedProfile = profile; uninstallSerial = device.Serial; uninstallState = state; readSerial = null; readState = null; log.Outcome("uninstall-waiting-for-usb-reconnect", device.Serial, profile.Version);
@@ -319,19 +318,18 @@ public sealed class CameraService : ICameraSession {
 		// The inner try separates setup failures, where nothing was written, from failures inside
 		// the uninstaller.
 		try {
-			PersistentUninstaller installer;
+			PersistentUninstaller uninstaller;
 			try {
 				Unique(device, false);
 				console = Console(device, InstallationMode.Standard, session);
-				installer = new PersistentUninstaller(console, profile, Persistent(), state, message => { session.Append(message); progress(message); }, session.Save, () => session.FirmwareWriteStatus = "attempted");
+				uninstaller = new PersistentUninstaller(console, profile, Persistent(), state, message => { session.Append(message); progress(message); }, session.Save, () => session.FirmwareWriteStatus = "attempted");
 				progress("Waiting for the camera's USB console. This can take a minute."); console.Command("", 110);
 			} catch (Exception setupError) {
-				var RetryAdvice = PersistentUninstaller.Advice(state); var MaybeBooted = !PersistentUninstaller.HasBooted(state);
-				throw new CameraError($"{setupError.Message}\nNo firmware write was sent; the firmware is as it was ({PersistentProfile.Describe(state)}). {RetryAdvice}", MaybeBooted);
+				throw new CameraError($"{setupError.Message}\nNo firmware write was sent; the firmware is as it was ({PersistentProfile.Describe(state)}). {PersistentUninstaller.Advice(state)}", !PersistentUninstaller.HasBooted(state));
 			}
 			// A dry run passes the same path but clears the uninstall state and sets no
 			// verification, so the real uninstall needs EnableUninstallConsole again.
-			using (KeepAwake.Begin()) installer.Uninstall(true, uninstallDryRun);
+			using (KeepAwake.Begin()) uninstaller.Uninstall(true, uninstallDryRun);
 			if (uninstallDryRun) { uninstallSerial = null; uninstallState = null; uninstallDryRun = false; session.Outcome("uninstall-dry-run-passed", device.Serial, profile.Version); return; }
 			session.FirmwareWriteStatus = "native-verified"; awaitingUninstallVerification = true; session.Outcome("awaiting-uninstall-storage-verification", device.Serial, profile.Version);
 		} catch (Exception error) {
@@ -349,7 +347,7 @@ public sealed class CameraService : ICameraSession {
 			var identified = Persistent().IdentifyStorage((page,count)=>usb.Read(ServicePackets.PersistentPages(page,count)), log.Save, progress, "Verifying the original firmware", "after-uninstall");
 			// Only state 0 counts as removed; a known other state and an unknown state each get
 			// their own message.
-			if (identified != 0) throw new CameraError(identified is int state ? "The stored firmware reads as " + PersistentProfile.Describe(state) + ", not the original firmware." : "The stored firmware is not in a known state.");
+			if (identified != PersistentState.Original) throw new CameraError(identified is int state ? "The stored firmware reads as " + PersistentProfile.Describe(state) + ", not the original firmware." : "The stored firmware is not in a known state.");
 			var data = Json.Decode<PersistentUninstaller.JournalData>(System.IO.File.ReadAllBytes(System.IO.Path.Combine(log.Directory,"uninstall-journal.json")));
 			data.State="storage-verified"; data.StorageVerifiedOverUSB=true; log.Save("uninstall-journal.json", Json.Sorted(data)); log.FirmwareWriteStatus="storage-verified"; log.Outcome("pro-mode-uninstalled-storage-verified", device.Serial, profile.Version);
 			awaitingUninstallVerification=false; uninstallSerial=null; uninstallState=null;

@@ -64,9 +64,9 @@ internal static class ServicePackets
     // fail.
     if (count is < 1 or > PersistentPagesPerRead ||
         address % 2048UL != 0 ||
-        !new[] { 0x02cc_0000UL, 0x0308_0000UL, 0x03aa_0000UL }.Any(b =>
-            address >= b && address < b + 0x20000UL &&
-            (ulong)((long)address + count * 2048) <= b + 0x20000UL))
+        !PersistentProfile.Blocks.Any(b =>
+            address >= b && address < b + PersistentProfile.BlockBytes &&
+            address + (ulong)(count * 2048) <= b + PersistentProfile.BlockBytes))
       throw new CameraError("Storage read outside the three persistent-loader blocks");
     return Page(address, count);
   }

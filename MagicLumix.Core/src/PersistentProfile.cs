@@ -55,11 +55,11 @@ public sealed class PersistentProfile
 
 	public PersistentProfile()
 	{
-		Func<string, byte[]> Read = new FirmwareProfile().Resource;
-		Definition = JsonSerializer.Deserialize<DefinitionData>(Read("persistent.json"), FirmwareProfile.DefinitionOptions) ?? throw new CameraError("Missing bundled file: persistent.json");
-		BlockVerifier = Read("verify.bin");
-		InstallBlobs = Definition.Install.Select(s => Read(s.File)).ToList();
-		RemovalBlobs = Definition.Removal.Select(s => Read(s.File)).ToList();
+		Func<string, byte[]> read = new FirmwareProfile().Resource;
+		Definition = JsonSerializer.Deserialize<DefinitionData>(read("persistent.json"), FirmwareProfile.DefinitionOptions) ?? throw new CameraError("Missing bundled file: persistent.json");
+		BlockVerifier = read("verify.bin");
+		InstallBlobs = Definition.Install.Select(s => read(s.File)).ToList();
+		RemovalBlobs = Definition.Removal.Select(s => read(s.File)).ToList();
 	}
 	public static string Describe(int state) => PersistentState.Describe(state);
 	/// <summary>The state whose three block FNVs equal the given ones, or null.</summary>

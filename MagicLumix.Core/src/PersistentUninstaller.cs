@@ -139,7 +139,7 @@ internal sealed class PersistentUninstaller
         io.Sync();
         // 1664 bytes (0x680) spans the helper, wrapper and record area; any mismatch stops the run
         // before the blob is called.
-        if (!Bytes.Same(io.Read(profile.Addresses.LoaderAddress, 1664), region))
+        if (!Bytes.Same(io.Read(profile.Addresses.LoaderAddress, ConsolePolicy.Region), region))
             throw new CameraError("Persistent helper RAM readback failed");
     }
 
@@ -157,7 +157,7 @@ internal sealed class PersistentUninstaller
         io.Sync();
         // Hook & ~7 rounds down to an 8-byte boundary: 0x11ca5e4c4 becomes 0x11ca5e4c0, so the 16
         // bytes read cover the 4-byte hook.
-        if (!Bytes.Same(io.Read(profile.Addresses.LoaderAddress, 1664), originalRegion)
+        if (!Bytes.Same(io.Read(profile.Addresses.LoaderAddress, ConsolePolicy.Region), originalRegion)
             || !Bytes.Same(io.Read(profile.Addresses.Hook & ~7UL, 16), originalHook))
             throw new CameraError("Uninstaller RAM cleanup could not be verified");
         io.Point(profile.Addresses.Entry);
@@ -175,7 +175,7 @@ internal sealed class PersistentUninstaller
     {
         Load(persistent.BlockVerifier);
         var states = new List<uint>();
-        for (int index = 0; index < 3; index++)
+        for (int index = 0; index < PersistentProfile.Blocks.Length; index++)
         {
             io.Point(profile.Addresses.LoaderAddress);
             long result = io.Call(null, index);
@@ -185,8 +185,8 @@ internal sealed class PersistentUninstaller
             // trailer, block index and fixed fields; result 0x53394210 must appear exactly when
             // record[3] equals entry 8 of States for that block, and any disagreement throws.
             if ((result != 0x53394210 && result != -93) || record[0] != 0x53394256
-                || record[1] != index || record[2] != 0x20000 || record[4] != 0 || record[5] != 0x53394245
-                || ((result == 0x53394210) != (record[3] == persistent.Definition.States[8].Blocks[index].Fnv)))
+                || record[1] != index || record[2] != PersistentProfile.BlockBytes || record[4] != 0 || record[5] != 0x53394245
+                || ((result == 0x53394210) != (record[3] == persistent.Definition.States[PersistentState.Complete].Blocks[index].Fnv)))
                 throw new CameraError($"Firmware block {index+1} could not be read in the camera");
             states.Add(record[3]);
         }
@@ -214,7 +214,7 @@ internal sealed class PersistentUninstaller
         if (!batteryConfirmed) throw new CameraError("Uninstalling Pro mode requires confirmation that the battery is at least 50% charged");
         // Only states 1 to 8 have something to remove; any other value is refused before any
         // camera access.
-        if (startState < 1 || startState > 8) throw new CameraError("This camera has no Pro mode installation to remove");
+        if (startState < 1 || startState > PersistentState.Complete) throw new CameraError("This camera has no Pro mode installation to remove");
         var a = profile.Addresses;
         Journal.BatteryConfirmedAtLeast50Percent = true;
         Journal.StorageStateOverUSB = startState;
@@ -229,7 +229,7 @@ internal sealed class PersistentUninstaller
             io.Identify();
             io.RestoreSelector();
             progress("Checking the live " + profile.Version.RawValue + " firmware");
-            bool hookUnchanged = false, hookSeen = false, pointerSeen = false;
+            bool hookActive = false, hookSeen = false, pointerSeen = false;
             ulong? stoppedCallback = null;
             // Values the diagnostic pointer may hold after a session was stopped; finding one is
             // tolerated and remembered as stoppedCallback.
@@ -245,7 +245,7 @@ internal sealed class PersistentUninstaller
                 {
                     int offset = (int)(a.Hook - item.Address);
                     hookSeen = true;
-                    if (Bytes.Same(Bytes.Sub(live, offset, 4), a.Branch)) { Bytes.Replace(expected, offset, a.Branch); hookUnchanged = true; }
+                    if (Bytes.Same(Bytes.Sub(live, offset, 4), a.Branch)) { Bytes.Replace(expected, offset, a.Branch); hookActive = true; }
                 }
                 if (item.Address <= a.Pointer && a.Pointer + 8 <= item.Address + (ulong)expected.Length)
                 {
@@ -274,24 +274,23 @@ internal sealed class PersistentUninstaller
             if (!PersistentActivator.LayoutMatches(io)) throw new CameraError("Camera storage layout differs");
             // Each area is read twice; differing reads mean RAM changed in between, and the backup
             // could not be relied on.
-            byte[] region = io.Read(a.LoaderAddress, 1664);
+            byte[] region = io.Read(a.LoaderAddress, ConsolePolicy.Region);
             byte[] hook = io.Read(a.Hook & ~7UL, 16);
-            if (!Bytes.Same(io.Read(a.LoaderAddress, 1664), region) || !Bytes.Same(io.Read(a.Hook & ~7UL, 16), hook))
+            if (!Bytes.Same(io.Read(a.LoaderAddress, ConsolePolicy.Region), region) || !Bytes.Same(io.Read(a.Hook & ~7UL, 16), hook))
                 throw new CameraError("Camera RAM changed during backup");
-            Journal.StartupHookActiveInRAM = hookUnchanged;
+            Journal.StartupHookActiveInRAM = hookActive;
             byte[] restoredRegion = region;
-            if (hookUnchanged)
+            if (hookActive)
             {
-                // state is State minus LoaderAddress, 1536, where the four expected state words
+                // stateOffset is State minus LoaderAddress, 1536, where the four expected state words
                 // must sit; the wrapper must sit at offset top, 1280.
-                int top = (int)(a.WrapperAddress - a.LoaderAddress), state = (int)(a.State - a.LoaderAddress);
-                uint version = profile.Version.Tag;
-                uint[] expectedState = { 0x53394250, 0xffffff99, 0x53394251, version };
+                int top = (int)(a.WrapperAddress - a.LoaderAddress), stateOffset = (int)(a.State - a.LoaderAddress);
+                uint[] expectedState = { RAMActivator.Started, RAMActivator.StartedMark, RAMActivator.StartedEnd, profile.Version.Tag };
                 // Zero is true when the range holds no nonzero byte, and an empty range counts as
                 // zero; Blank checks the gaps from 944 to 1280, from after the wrapper up to 1536,
                 // and from 1552 to 1600.
                 bool Zero(int from, int to) => !region.AsSpan(from, to - from).ContainsAnyExcept((byte)0);
-                bool Blank() => Zero(944, top) && Zero(top + profile.Wrapper.Length, state) && Zero(state + 16, 1600);
+                bool Blank() => Zero(944, top) && Zero(top + profile.Wrapper.Length, stateOffset) && Zero(stateOffset + 16, 1600);
                 if (!Bytes.Same(Bytes.Sub(region, top, profile.Wrapper.Length), profile.Wrapper))
                     throw new CameraError("The Magic Lumix loader in camera memory is not one this app installed");
                 if (stoppedCallback is null)
@@ -301,7 +300,7 @@ internal sealed class PersistentUninstaller
                     string loader = Bytes.Sha256(Bytes.Prefix(region, 944));
                     Journal.LoaderInRAM = persistent.Definition.Adapters.FirstOrDefault(p => p.Value == loader).Key
                         ?? throw new CameraError("The Magic Lumix loader in camera memory is not one this app installed");
-                    if (!Enumerable.Range(0, 4).Select(i => Bytes.U32(region, state + i * 4)).SequenceEqual(expectedState))
+                    if (!Enumerable.Range(0, 4).Select(i => Bytes.U32(region, stateOffset + i * 4)).SequenceEqual(expectedState))
                         throw new CameraError("The camera started with an SD card that holds Magic Lumix files, or its loader has not finished starting");
                     if (!Blank()) throw new CameraError("The camera was not started with the battery taken out first: its memory still holds Magic Lumix data from earlier use");
                     restoredRegion = region;
@@ -314,7 +313,7 @@ internal sealed class PersistentUninstaller
                     byte[] updated = Bytes.Concat(new byte[1600], Bytes.SuffixFrom(region, 1600));
                     Bytes.Replace(updated, 0, profile.Loader);
                     Bytes.Replace(updated, top, profile.Wrapper);
-                    for (int index = 0; index < expectedState.Length; index++) Bytes.Put(updated, expectedState[index], state + index * 4);
+                    for (int index = 0; index < expectedState.Length; index++) Bytes.Put(updated, expectedState[index], stateOffset + index * 4);
                     restoredRegion = updated;
                     Journal.LoaderInRAM = "updated (rewritten after a stopped session)";
                 }
@@ -330,7 +329,7 @@ internal sealed class PersistentUninstaller
                 {
                     io.Write(a.LoaderAddress, restoredRegion);
                     io.Sync();
-                    if (!Bytes.Same(io.Read(a.LoaderAddress, 1664), restoredRegion))
+                    if (!Bytes.Same(io.Read(a.LoaderAddress, ConsolePolicy.Region), restoredRegion))
                         throw new CameraError("Camera RAM could not be put right after a stopped session");
                 }
                 io.Point(a.Entry);
@@ -343,9 +342,9 @@ internal sealed class PersistentUninstaller
             originalRegion = restoredRegion;
             originalHook = hook;
             progress("Checking the firmware blocks in the camera");
-            int? state0 = Survey();
+            int? stateInCamera = Survey();
             // A null survey result also fails here.
-            if (state0 != startState) throw new CameraError("The firmware in the camera is not in the state read over USB");
+            if (stateInCamera != startState) throw new CameraError("The firmware in the camera is not in the state read over USB");
             Journal.StorageStateInCamera = startState;
             if (dryRun)
             {
@@ -410,7 +409,7 @@ internal sealed class PersistentUninstaller
             // After all steps, the blocks must report state 0.
             int? finalState = Survey();
             Journal.StorageStateInCamera = finalState;
-            if (finalState != 0) throw new CameraError("The restored firmware blocks failed verification in the camera");
+            if (finalState != PersistentState.Original) throw new CameraError("The restored firmware blocks failed verification in the camera");
             RestoreHelper();
             Journal.State = "awaiting-factory-USB-verification";
             Checkpoint();

@@ -66,7 +66,7 @@ internal sealed class Sheets(ActivationStore store)
                     ActivationPhase.Connect or ActivationPhase.WaitingForCamera or ActivationPhase.NeedsCard or ActivationPhase.Active
                         => _store.KeepPowered ? "READ FIRMWARE" : "UNINSTALL PRO MODE",
                     ActivationPhase.Checking => "CHECKING CAMERA",
-                    ActivationPhase.Found => _store.DryRunPassed ? "DRY RUN PASSED" : _store.FoundState == 0 ? "ORIGINAL FIRMWARE" : "FIRMWARE READ",
+                    ActivationPhase.Found => _store.DryRunPassed ? "DRY RUN PASSED" : _store.FoundState == PersistentState.Original ? "ORIGINAL FIRMWARE" : "FIRMWARE READ",
                     ActivationPhase.Reconnect or ActivationPhase.VerifyReconnect => "RECONNECT USB",
                     ActivationPhase.Installing => _store.DryRun ? "DRY RUN" : "UNINSTALLING",
                     ActivationPhase.VerifyingStorage => "VERIFYING FIRMWARE",
@@ -171,7 +171,7 @@ internal sealed class Sheets(ActivationStore store)
         if (_store.Operation == CameraOperation.Uninstall)
             pages.Add(ControlFactory.Text("Uninstall Pro mode", 13, Palette.Dim));
         else if (!_store.CardNeedsTransfer)
-            pages.Add(ControlFactory.Text(InstallationModeText.Title(_store.RequestedMode), 13, Palette.Dim));
+            pages.Add(ControlFactory.Text(_store.RequestedMode.Title(), 13, Palette.Dim));
         pages.Add(ControlFactory.Rule());
         // The heading computed by the Heading property, so it follows the same phase rules as the
         // page body below.
@@ -373,7 +373,7 @@ internal sealed class Sheets(ActivationStore store)
                     var description = _store.FoundDescription ?? "";
                     // State 0 shows the original-firmware text; the state >= 1 check below then
                     // fails, so no uninstall controls appear.
-                    if (state == 0)
+                    if (state == PersistentState.Original)
                     {
                         yield return T("The camera has the original firmware 2.1. Every byte of the three firmware blocks was read twice and matches. There is no Pro mode installation to uninstall.");
                         yield return ControlFactory.Text("If Magic Lumix was in use on this camera before, its loader stays in the camera's memory until the battery has been out for 30 seconds.", 12, Palette.Dim);
