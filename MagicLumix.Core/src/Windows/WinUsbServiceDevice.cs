@@ -91,7 +91,7 @@ internal sealed class WinUsbServiceDevice : IServiceUsb
 		// Requires interface 0, alternate setting 0, vendor class FF with subclass A0 and protocol
 		// B0, and exactly three endpoints.
 		if (interfaceDesc[2] != 0 || interfaceDesc[3] != 0 || interfaceDesc[5] != 0xFF || interfaceDesc[6] != 0xA0 || interfaceDesc[7] != 0xB0 || interfaceDesc[4] != 3 || endpoints.Count != 3) { throw new CameraError("Camera is not using the supported S9 service interface", false); }
-		var ends = 0; var packet = 0;
+		var foundEndpoints = 0; var packetSize = 0;
 		foreach (var endpoint in endpoints)
 		{
 			if (endpoint.Length < 7) { throw new CameraError("Camera endpoints differ from the supported interface", false); }
@@ -99,22 +99,22 @@ internal sealed class WinUsbServiceDevice : IServiceUsb
 			var address = endpoint[2]; var kind = endpoint[3] & 3;
 			// Bulk endpoints 0x01 and 0x81 set bits 1 and 2 only with a 512 or 1024 byte packet
 			// size, and the first size accepted must be matched by the other.
-			if (kind == 2 && (address == 0x01 || address == 0x81) && (size == 1024 || size == 512) && (packet == 0 || packet == size)) { packet = size; ends |= address == 0x01 ? 1 : 2; }
-			if (address == 0x82 && kind == 3 && size > 0) { ends |= 4; }
+			if (kind == 2 && (address == 0x01 || address == 0x81) && (size == 1024 || size == 512) && (packetSize == 0 || packetSize == size)) { packetSize = size; foundEndpoints |= address == 0x01 ? 1 : 2; }
+			if (address == 0x82 && kind == 3 && size > 0) { foundEndpoints |= 4; }
 		}
 		// All three bits (7) are needed: bulk OUT, bulk IN and an interrupt IN endpoint at 0x82
 		// with a nonzero size.
-		if (ends != 7) { throw new CameraError("Camera endpoints differ from the supported interface", false); }
+		if (foundEndpoints != 7) { throw new CameraError("Camera endpoints differ from the supported interface", false); }
 		// iProduct (byte 15) must read exactly "DC-S9", and iSerialNumber (byte 16) must be
 		// nonempty and match the requested serial, ignoring case.
-		var producer = Text(device[15]);
-		if (producer != "DC-S9") { throw new CameraError("Camera identity changed; reconnect the selected S9", false); }
-		var camera = Text(device[16]);
-		if (string.IsNullOrEmpty(camera) || !string.Equals(camera, serial, StringComparison.OrdinalIgnoreCase)) { throw new CameraError("Camera identity changed; reconnect the selected S9", false); }
-		uint timeout = 1500, writeTimeout = 2000;
+		var product = Text(device[15]);
+		if (product != "DC-S9") { throw new CameraError("Camera identity changed; reconnect the selected S9", false); }
+		var serialNumber = Text(device[16]);
+		if (string.IsNullOrEmpty(serialNumber) || !string.Equals(serialNumber, serial, StringComparison.OrdinalIgnoreCase)) { throw new CameraError("Camera identity changed; reconnect the selected S9", false); }
+		uint controlTimeout = 1500, bulkTimeout = 2000;
 		// Policy 3 with a 4-byte value sets each pipe's transfer timeout in milliseconds: 1500 for
 		// control, 2000 for bulk OUT and IN.
-		if (!Native.WinUsb_SetPipePolicy(usb, 0x00, 3, 4, ref timeout) || !Native.WinUsb_SetPipePolicy(usb, 0x01, 3, 4, ref writeTimeout) || !Native.WinUsb_SetPipePolicy(usb, 0x81, 3, 4, ref writeTimeout))
+		if (!Native.WinUsb_SetPipePolicy(usb, 0x00, 3, 4, ref controlTimeout) || !Native.WinUsb_SetPipePolicy(usb, 0x01, 3, 4, ref bulkTimeout) || !Native.WinUsb_SetPipePolicy(usb, 0x81, 3, 4, ref bulkTimeout))
 		{ throw new CameraError("USB connection failed", false); }
 	}
 

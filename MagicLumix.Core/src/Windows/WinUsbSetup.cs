@@ -175,7 +175,7 @@ public static class WinUsbSetup
 		// Guards the struct layouts, which are x64-only, before any SetupAPI call uses them.
 		if (Marshal.SizeOf<Device>() != 32 || Marshal.SizeOf<InstallParams>() != 584 || Marshal.SizeOf<Driver>() != 1568) { throw new CameraError("Interop size mismatch", false); }
 		var set = SetupDiCreateDeviceInfoList(nint.Zero, nint.Zero);
-		if (set == new nint(-1)) { throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()); }
+		if (set == Native.InvalidHandle) { throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()); }
 		try
 		{
 			var d = new Device { Size = Marshal.SizeOf<Device>() };

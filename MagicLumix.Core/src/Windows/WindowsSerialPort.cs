@@ -60,7 +60,7 @@ internal sealed class WindowsSerialPort : IConsoleStream
 	{
 		// Converts seconds to milliseconds with a floor of 1: 0.25 gives 250, and 0 or a negative
 		// value gives 1.
-		SetTimeout((uint)Math.Clamp(Math.Max(1, timeout * 1000), (long)1, (long)int.MaxValue));
+		SetTimeout((uint)Math.Clamp(Math.Max(1, timeout * 1000), 1, int.MaxValue));
 		var buffer = new byte[8192];
 		if (!Native.ReadFile(handle, buffer, (uint)buffer.Length, out var read, nint.Zero)) { throw new CameraError("Camera USB connection was lost", false); }
 		// Returns an empty array when nothing arrived before the timeout.
