@@ -150,7 +150,7 @@ internal static class Platform
             UseShellExecute = true,
             Verb = "runas",
         };
-        info.ArgumentList.Add("--setup-usb-driver");
+        info.ArgumentList.Add(WinUsbSetup.Argument);
         info.ArgumentList.Add(instance);
         info.ArgumentList.Add(result);
         try
@@ -200,11 +200,11 @@ internal static class Program
     {
         // Driver setup re-runs the executable with this flag under the UAC
         // prompt; it must not start a second copy of the app or ask twice.
-        if (args.Length > 0 && args[0] == "--setup-usb-driver")
+        if (args.Length > 0 && args[0] == WinUsbSetup.Argument)
             return args.Length == 3 && OperatingSystem.IsWindows()
                 ? WinUsbSetup.RunElevated(args[1], args[2]) : 2;
         // The applier also runs as the app, before the single-instance check.
-        if (args.Length > 0 && args[0] == "--finish-update")
+        if (args.Length > 0 && args[0] == WindowsUpdater.FinishArgument)
             return WindowsUpdater.Finish(args);
         // The mutex is created owned, and first is false when the name already exists in this
         // session's Local namespace; the using declaration holds the mutex until Main returns

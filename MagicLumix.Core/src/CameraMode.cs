@@ -44,7 +44,7 @@ public sealed record WelcomePage(
     {
         bool LinkOk(WelcomeLink l)
         {
-            var h = l.Label.Length; if (h < 1 || h > 80 || l.Note.Length > 300 || !Uri.TryCreate(l.Url, UriKind.Absolute, out var u) || u.Scheme != "https" || !LinkHosts.Contains(u.Host.ToLowerInvariant()) || !string.IsNullOrEmpty(u.UserInfo) || !u.IsDefaultPort || l.Url.Contains(":443")) return false;
+            var labelLength = l.Label.Length; if (labelLength < 1 || labelLength > 80 || l.Note.Length > 300 || !Uri.TryCreate(l.Url, UriKind.Absolute, out var u) || u.Scheme != "https" || !LinkHosts.Contains(u.Host.ToLowerInvariant()) || !string.IsNullOrEmpty(u.UserInfo) || !u.IsDefaultPort || l.Url.Contains(":443")) return false;
             return true;
         }
         // Free and ProList need one to twelve entries, while Basic may be empty or missing. There

@@ -40,13 +40,13 @@ internal sealed class CardBundle
         // The manifest bytes are hashed before parsing, so the hashes listed inside it are used
         // only when the whole manifest matches the expected value.
         if (Bytes.Sha256(metadata) != ReleaseSelection.ManifestSHA256) throw new CameraError("Card manifest failed verification");
-        var m = JsonSerializer.Deserialize<Manifest>(metadata, FirmwareProfile.DefinitionOptions)
+        var manifest = JsonSerializer.Deserialize<Manifest>(metadata, FirmwareProfile.DefinitionOptions)
             ?? throw new CameraError("Unexpected card bundle");
         // File names must match ProgramNames in the same order, because Files below relies on the
         // last manifest entry being the final file.
-        if (m.Model != "DC-S9" || m.Firmware != "0210" || !m.Features.SequenceEqual(ReleaseSelection.Features) ||
-            !m.Files.Select(f => f.Name).SequenceEqual(ProgramNames)) throw new CameraError("Unexpected card bundle");
-        var loaded = m.Files.Select(file =>
+        if (manifest.Model != "DC-S9" || manifest.Firmware != "0210" || !manifest.Features.SequenceEqual(ReleaseSelection.Features) ||
+            !manifest.Files.Select(f => f.Name).SequenceEqual(ProgramNames)) throw new CameraError("Unexpected card bundle");
+        var loaded = manifest.Files.Select(file =>
         {
             byte[] data = BundledData.Read(file.Resource);
             if (data.Length != file.Bytes || Bytes.Sha256(data) != file.Sha256)

@@ -378,11 +378,10 @@ sealed class Pages(
                 };
                 activateLine.Children.Add(keyBlock);
                 activateLine.Children.Add(activateButton);
-                var activateRow = activateLine;
                 // Bottom alignment lines the button up with the text box and not with the "Licence
                 // key" label above it.
                 activateButton.VerticalAlignment = VerticalAlignment.Bottom;
-                items.Add(activateRow);
+                items.Add(activateLine);
 
                 // Any licensing error is shown under the key row, in the same accent colour as
                 // other warnings.

@@ -41,7 +41,7 @@ public sealed class ActivationStore : Observable
     /// </summary>
     private bool testerConsoleReleased;
     private bool testerReleasing;
-    private string? session;
+    private string? sessionURL;
     private CardPreparationResult? cardResult;
     private string cardStatus = "";
     private bool? cardEjected;
@@ -156,7 +156,7 @@ public sealed class ActivationStore : Observable
     /// <summary>Whether the HJ console checks can be offered for the firmware just read.</summary>
     public bool TesterConsoleOffered => TesterPhase == TesterPhase.Read && TesterState is { } s && PersistentState.HasBooted(s);
 
-    /// <summary>Step 2. Reads the camera again in service mode and, when a persistent install is found, offers the
+    /// <summary>Reads the camera again in service mode and, when a persistent install is found, offers the
     /// restart that reads its answers over USB.</summary>
     public async Task TestServiceMode()
     {
@@ -208,7 +208,7 @@ public sealed class ActivationStore : Observable
         Busy = false;
     }
 
-    /// <summary>Step 3a. Enables the camera's USB console while in service mode, then waits for the camera to be
+    /// <summary>Enables the camera's USB console while in service mode, then waits for the camera to be
     /// reconnected with its console running.</summary>
     public async Task StartConsoleTest()
     {
@@ -345,7 +345,7 @@ public sealed class ActivationStore : Observable
         Busy = false;
     }
 
-    /// <summary>Step 3b. Answers the question the camera cannot answer for itself: was the test screen really seen?</summary>
+    /// <summary>Answers the question the camera cannot answer for itself: was the test screen really seen?</summary>
     public void AnswerScreen(bool seen)
     {
         // Only answers an open question; a second click after Done is ignored.
@@ -402,7 +402,7 @@ public sealed class ActivationStore : Observable
     /// list to compare with.
     /// </summary>
     private List<CameraDevice> devices = [];
-    public string? SessionURL { get => session; set { session = value; Notify(); } }
+    public string? SessionURL { get => sessionURL; set { sessionURL = value; Notify(); } }
     public CardPreparationResult? CardResult { get => cardResult; set { cardResult = value; Notify(); } }
     public string CardStatus { get => cardStatus; set { cardStatus = value; Notify(); } }
     public bool? CardEjected { get => cardEjected; set { cardEjected = value; Notify(); } }
@@ -793,7 +793,7 @@ public sealed class ActivationStore : Observable
     /// <summary>
     /// Handed to the session so its progress messages are logged through Post.
     /// </summary>
-    private System.Action<string> Progress => message => Post(() => Log(message));
+    private Action<string> Progress => message => Post(() => Log(message));
 
     /// <summary>
     /// One button with several meanings, checked in order: session report in Recovery, firmware
@@ -884,7 +884,7 @@ public sealed class ActivationStore : Observable
         {
             // Only this exact refusal marks the camera as modified. That blocks a new install on
             // it until a firmware read finds state 0 or an uninstall completes.
-            if ((failure as CameraError)?.Message == "Stored firmware differs at a loader installation site. Pro mode may already be installed. This app requires stock S9 2.1 firmware for a new installation and will not overwrite an existing modification")
+            if ((failure as CameraError)?.Message == CameraService.ExistingModification)
                 ModifiedCameraSerial = device.Serial;
             StopWithError(failure);
         }
