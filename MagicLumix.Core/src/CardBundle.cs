@@ -55,14 +55,14 @@ internal sealed class CardBundle
         }).ToList();
         var notices = NoticeNames.Select(n => new CardFile(n, BundledData.Read(n))).ToList();
         var optional = new List<CardFile>();
-        if (BundledData.Exists("S9HELP.TXT"))
+        if (BundledData.Exists(CardHelp.FileName))
         {
-            byte[] help = BundledData.Read("S9HELP.TXT");
+            byte[] help = BundledData.Read(CardHelp.FileName);
             // Help text with any byte above 127 is rejected; otherwise it must equal, byte for
             // byte, the file CardHelp.File regenerates from the same text.
             byte[]? expected = help.Any(b => b > 127) ? null : CardHelp.File(Encoding.ASCII.GetString(help));
             if (expected is null || !Bytes.Same(expected, help)) throw new CameraError("Bundled help text failed verification");
-            optional.Add(new CardFile("S9HELP.TXT", help));
+            optional.Add(new CardFile(CardHelp.FileName, help));
         }
         // Example: manifest files A, B, C give A, B, the six notices, S9HELP.TXT if bundled, then
         // C.

@@ -146,7 +146,7 @@ public sealed class ProvisionedCard
         var programs = ProvisioningPackage.Programs(Features);
         // A help file is added only when CardHelp.File returns bytes for the given text.
         var help = package.HelpText is { } helpText && CardHelp.File(helpText) is { } helpBytes
-            ? new[] { new CardFile("S9HELP.TXT", helpBytes) }
+            ? new[] { new CardFile(CardHelp.FileName, helpBytes) }
             : [];
         // programs[..^1] drops S9AUTO.BIN so it can go after the notices and optional help, making
         // it the final file.

@@ -738,7 +738,7 @@ sealed class Pages(
         if (!store.StandardModeUnlocked && !ReleaseSelection.Tester)
         {
             selectionItems.Add(ControlFactory.Text(
-                "Pro mode installation needs a Pro licence key. Activate it in Activate pro while online, or use Super safe mode.",
+                ActivationStore.StandardModeLocked,
                 12,
                 Palette.Dim));
         }
