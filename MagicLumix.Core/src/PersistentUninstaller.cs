@@ -282,8 +282,8 @@ internal sealed class PersistentUninstaller
             byte[] restoredRegion = region;
             if (hookActive)
             {
-                // stateOffset is State minus LoaderAddress, 1536, where the four expected state words
-                // must sit; the wrapper must sit at offset top, 1280.
+                // stateOffset is State minus LoaderAddress, 1536, where the four expected state
+                // words must sit; the wrapper must sit at offset top, 1280.
                 int top = (int)(a.WrapperAddress - a.LoaderAddress), stateOffset = (int)(a.State - a.LoaderAddress);
                 uint[] expectedState = { RAMActivator.Started, RAMActivator.StartedMark, RAMActivator.StartedEnd, profile.Version.Tag };
                 // Zero is true when the range holds no nonzero byte, and an empty range counts as
